@@ -183,8 +183,14 @@ namespace OnlineSzamla.Konzol.V3
                 return;
             }
             // Assigned once here so that later logging in the retry loop has an owner even if the
-            // constructor inside the loop throws.
-            tulajdonos = new Tulajdonos(pc);
+            // constructor inside the loop throws; a failure here is left to the loop.
+            try
+            {
+                tulajdonos = new Tulajdonos(pc);
+            }
+            catch (Exception)
+            {
+            }
 
             bool sikeresKapcsolodas = false;
             // Starts at 1 so the logged attempt number counts from one.

@@ -36,5 +36,9 @@ check 'tax number step exception logged' "$(q "select count(*) || '/' || count(a
 ONLINESZAMLA_DB='Host=/var/run/postgresql;Database=nincs' round
 check 'missing database ends the program' "$(grep -c 'does not exist' out.txt) $ended" '1 1'
 
+q 'truncate tulajdonos'
+round
+check 'no owner is logged and ends the program' "$(q "select count(*) from naplo where uzenet like 'ArgumentOutOfRange%'") $ended" '1 1'
+
 echo "$passed passed, $failed failed"
 ((failed == 0))
