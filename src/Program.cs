@@ -25,7 +25,7 @@ namespace OnlineSzamla.Konzol.V3
             MultiDebug.WriteException(ex);
             // Writes to three sinks in turn; if an earlier sink throws, the later ones and the
             // console output are not reached.
-            Multiker.MultikerHibaNaplozas(tulajdonos, "program:38: " + ex.GetType().Name + " Message : " + ex.Message + " Detail: " + ex.StackTrace.ToString());
+            Multiker.MultikerHibaNaplozas(tulajdonos, "program:38: " + ex.GetType().Name + " Message : " + ex.Message + " Detail: " + ex.StackTrace);
             Multiker.HibaNaplozas(pc, ex.GetType().Name + " Message : " + ex.Message);
 
             Console.WriteLine(ex.ToString());
@@ -178,7 +178,7 @@ namespace OnlineSzamla.Konzol.V3
                 Console.WriteLine(ex.Message);
                 MultiDebug.WriteException(ex);
                 // tulajdonos has not been assigned yet on this path, so this call gets null.
-                Multiker.MultikerHibaNaplozas(tulajdonos, "program:164: " + ex.GetType().Name + " Message : " + ex.Message + " Detail: " + ex.StackTrace.ToString());
+                Multiker.MultikerHibaNaplozas(tulajdonos, "program:164: " + ex.GetType().Name + " Message : " + ex.Message + " Detail: " + ex.StackTrace);
                 Multiker.HibaNaplozas(pc, ex.GetType().Name + " Message : " + ex.Message);
                 return;
             }
@@ -212,7 +212,7 @@ namespace OnlineSzamla.Konzol.V3
                 catch (SocketException nonEx)
                 {
                     MultiDebug.WriteException(nonEx);
-                    Multiker.MultikerHibaNaplozas(tulajdonos, "program:191: " + nonEx.GetType().Name + " Message : " + nonEx.Message + " Detail: " + nonEx.StackTrace.ToString());
+                    Multiker.MultikerHibaNaplozas(tulajdonos, "program:191: " + nonEx.GetType().Name + " Message : " + nonEx.Message + " Detail: " + nonEx.StackTrace);
                     Multiker.HibaNaplozas(pc, nonEx.GetType().Name + " Message : " + nonEx.Message);
                     kapcsolodasiProbalkozas++;
                     
@@ -233,7 +233,7 @@ namespace OnlineSzamla.Konzol.V3
                 catch (Exception ex)
                 {
                     MultiDebug.WriteException(ex);
-                    Multiker.MultikerHibaNaplozas(tulajdonos, "program:213: " + ex.GetType().Name + " Message : " + ex.Message + " Detail: " + ex.StackTrace.ToString());
+                    Multiker.MultikerHibaNaplozas(tulajdonos, "program:213: " + ex.GetType().Name + " Message : " + ex.Message + " Detail: " + ex.StackTrace);
                     Multiker.HibaNaplozas(pc, ex.GetType().Name + " Message : " + ex.Message);
                     return;
                 }
