@@ -209,11 +209,11 @@ namespace OnlineSzamla.Konzol.V3
 
                     sikeresKapcsolodas = true;
                 }
-                catch (SocketException nonEx)
+                catch (SocketException socketEx)
                 {
-                    MultiDebug.WriteException(nonEx);
-                    Multiker.MultikerHibaNaplozas(tulajdonos, "program:191: " + nonEx.GetType().Name + " Message : " + nonEx.Message + " Detail: " + nonEx.StackTrace);
-                    Multiker.HibaNaplozas(pc, nonEx.GetType().Name + " Message : " + nonEx.Message);
+                    MultiDebug.WriteException(socketEx);
+                    Multiker.MultikerHibaNaplozas(tulajdonos, "program:191: " + socketEx.GetType().Name + " Message : " + socketEx.Message + " Detail: " + socketEx.StackTrace);
+                    Multiker.HibaNaplozas(pc, socketEx.GetType().Name + " Message : " + socketEx.Message);
                     kapcsolodasiProbalkozas++;
                     
                     // Five attempts in total with 10 s pauses between them; the sixth
